@@ -10,6 +10,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using FilterLab.Core.Model;
 using FilterLab.Core.Profiles;
 using FilterLab.Core.Rules;
 using FilterLab.Scanning;

@@ -1,0 +1,101 @@
+using System.Text.Json;
+using Autodesk.Revit.UI;
+using FilterLab.Core.Profiles;
+using FilterLab.Storage;
+using Xunit;
+
+namespace FilterLab.Tests;
+
+public class PanelSessionTests
+{
+    private readonly TestModel _model = new();
+
+    /// <summary>Posts a panel message, lets the stand-in run the raised external event, and returns the replies.</summary>
+    private List<JsonElement> Send(string json)
+    {
+        var replies = new List<string>();
+        PanelSession.HandleInbound(json, replies.Add);
+        ExternalEvent.RunPending(_model.App);
+        return replies.Select(r => JsonDocument.Parse(r).RootElement).ToList();
+    }
+
+    private JsonElement Single(string json) => Assert.Single(Send(json));
+
+    private static string Text(JsonElement e, string name) => e.GetProperty(name).GetString()!;
+
+    [Fact]
+    public void PingIsAnsweredAtOnceWithTheVersion()
+    {
+        var replies = new List<string>();
+        PanelSession.HandleInbound("""{"action":"ping"}""", replies.Add);
+        var pong = JsonDocument.Parse(Assert.Single(replies)).RootElement;
+        Assert.Equal(("pong", "FilterLab", FilterLab.Core.CoreInfo.Version), (Text(pong, "type"), Text(pong, "product"), Text(pong, "version")));
+    }
+
+    [Theory]
+    [InlineData("{not json", "protocol")]
+    [InlineData("""{"payload":{}}""", "protocol")]
+    [InlineData("null", "protocol")]
+    [InlineData("""{"action":"explode"}""", "explode")]
+    public void BadMessagesGetAnErrorNamingTheAction(string json, string action)
+    {
+        var error = Single(json);
+        Assert.Equal(("error", action), (Text(error, "type"), Text(error, "action")));
+    }
+
+    [Fact]
+    public void GetContextReportsTheActiveDocumentAgainstTheBoundOne()
+    {
+        var context = Single("""{"action":"getContext"}""");
+        Assert.Equal(("context", "办公楼", false), (Text(context, "type"), Text(context, "activeDoc"), context.GetProperty("bound").GetBoolean()));
+    }
+
+    [Fact]
+    public void SavedSettingsMergeAndKeepTheWindowPlacement()
+    {
+        ProfileStore.SaveSettings(new AppSettings { Window = new WindowPlacement { Width = 820, Height = 640, Left = 10, Top = 20 } });
+
+        var saved = Single("""
+            {"action":"saveSettings","payload":{"settings":{"scanScope":"ActiveView","categories":["门"],
+             "ruleSet":{"groups":[{"rules":[{"parameter":{"name":"宽度","scope":"Type"},"operator":"IsNotEmpty","value":""}]}]},
+             "visualization":{"color":"#00FF00","colorBy":{"name":"注释","scope":"Instance"}}}}}
+            """);
+        Assert.Equal("settingsSaved", Text(saved, "type"));
+
+        var settings = Single("""{"action":"getSettings"}""").GetProperty("settings");
+        Assert.Equal("ActiveView", Text(settings, "scanScope"));
+        Assert.Equal("门", settings.GetProperty("categories")[0].GetString());
+        Assert.Equal("IsNotEmpty", Text(settings.GetProperty("ruleSet").GetProperty("groups")[0].GetProperty("rules")[0], "operator"));
+        Assert.Equal("注释", Text(settings.GetProperty("visualization").GetProperty("colorBy"), "name"));
+        Assert.Equal(820, settings.GetProperty("window").GetProperty("width").GetDouble());
+
+        Assert.Equal("error", Text(Single("""{"action":"saveSettings","payload":{}}"""), "type"));
+    }
+
+    [Fact]
+    public void ProfilesAreSavedListedLoadedAndDeleted()
+    {
+        var saved = Single("""
+            {"action":"saveProfile","payload":{"name":"宽门 / 一层","description":"宽度大于 1000",
+             "profile":{"name":"旧名","categories":["门"],"ruleSet":{"groups":[{"rules":[{"parameter":{"name":"宽度","scope":"Type"},"operator":"GreaterThan","value":"1000"}]}]},
+                        "visualization":{"color":"#112233"}}}}
+            """);
+        Assert.Equal(("profileSaved", "宽门 _ 一层", "宽门 / 一层"), (Text(saved, "type"), Text(saved, "fileName"), Text(saved, "name")));
+
+        var listed = Single("""{"action":"listProfiles"}""").GetProperty("profiles").EnumerateArray()
+            .Single(p => Text(p, "fileName") == "宽门 _ 一层");
+        Assert.Equal(("宽门 / 一层", "宽度大于 1000"), (Text(listed, "name"), Text(listed, "description")));
+
+        var loaded = Single("""{"action":"loadProfile","payload":{"fileName":"宽门 _ 一层"}}""");
+        Assert.Equal("profileLoaded", Text(loaded, "type"));
+        var profile = loaded.GetProperty("profile");
+        Assert.Equal("#112233", Text(profile.GetProperty("visualization"), "color"));
+        Assert.Equal("1000", Text(profile.GetProperty("ruleSet").GetProperty("groups")[0].GetProperty("rules")[0], "value"));
+
+        var deleted = Single("""{"action":"deleteProfile","payload":{"fileName":"宽门 _ 一层"}}""");
+        Assert.Equal("profileDeleted", Text(deleted, "type"));
+        Assert.DoesNotContain(deleted.GetProperty("profiles").EnumerateArray(), p => Text(p, "fileName") == "宽门 _ 一层");
+        Assert.Equal("error", Text(Single("""{"action":"loadProfile","payload":{"fileName":"宽门 _ 一层"}}"""), "type"));
+        Assert.Equal("error", Text(Single("""{"action":"deleteProfile","payload":{"fileName":"宽门 _ 一层"}}"""), "type"));
+    }
+}
