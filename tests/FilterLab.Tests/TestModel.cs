@@ -24,8 +24,9 @@ internal sealed class TestModel
     internal static void RedirectAppData()
     {
         var root = Path.Combine(Path.GetTempPath(), "filterlab-tests-" + Guid.NewGuid().ToString("N"));
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(root, "config"));
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(root, "data"));
+        // The folders must exist: .NET answers an empty app data path for a missing one.
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(root, "config")).FullName);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(root, "data")).FullName);
     }
 
     public Document Doc { get; } = new() { Title = "办公楼", PathName = "/models/办公楼.rvt" };
