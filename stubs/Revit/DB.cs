@@ -26,7 +26,7 @@ public sealed class ElementId : IEquatable<ElementId>
 
 public enum StorageType { None, Integer, Double, String, ElementId }
 
-public enum CategoryType { Invalid, Model, Annotation, Internal, AnalyticalModel }
+public enum CategoryType { Invalid, Model, Annotation }
 
 public class Category
 {
@@ -253,6 +253,7 @@ public class Transaction : IDisposable
     }
 
     public string Name { get; }
+
     public TransactionStatus Status { get; private set; }
 
     public TransactionStatus Start()

@@ -56,7 +56,7 @@ namespace Autodesk.Revit.ApplicationServices
 
 namespace Autodesk.Revit.Attributes
 {
-    public enum TransactionMode { Manual, ReadOnly }
+    public enum TransactionMode { Manual }
     public enum RegenerationOption { Manual }
 
     [AttributeUsage(AttributeTargets.Class)]

@@ -43,6 +43,7 @@ public class RuleSet
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         return Groups.SelectMany(g => g.Rules ?? new List<FilterRule>())
             .Select(r => r.Parameter)
-            .Where(p => p is not null && seen.Add(ParameterCatalogEntry.MakeKey(p.Scope, p.Name, p.SharedGuid)));
+            .Where(p => p is not null && seen.Add(ParameterCatalogEntry.MakeKey(p.Scope, p.Name, p.SharedGuid)))
+            .ToList();
     }
 }
