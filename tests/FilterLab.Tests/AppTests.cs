@@ -33,4 +33,18 @@ public class AppTests
         Assert.Equal(Result.Failed, result);
         Assert.Equal("当前没有打开的文档，请先打开一个项目或族。", message);
     }
+
+    [Fact]
+    public void DiagLogsTheExceptionChainWithTheOuterStackTraceOnly()
+    {
+        try { throw new InvalidOperationException("外层", new ArgumentException("内层")); }
+        catch (Exception ex) { Diag.WriteException("测试失败", ex); }
+
+        var log = File.ReadAllText(Diag.LogPath);
+        Assert.StartsWith(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "FilterLab", "logs"), Diag.LogPath);
+        Assert.Contains("测试失败", log);
+        Assert.Contains("[0] System.InvalidOperationException", log);
+        Assert.Contains("[1] System.ArgumentException\n      Message: 内层", log.ReplaceLineEndings("\n"));
+        Assert.Single(log.Split("StackTrace:").Skip(1));
+    }
 }

@@ -98,4 +98,27 @@ public class PanelSessionTests
         Assert.Equal("error", Text(Single("""{"action":"loadProfile","payload":{"fileName":"宽门 _ 一层"}}"""), "type"));
         Assert.Equal("error", Text(Single("""{"action":"deleteProfile","payload":{"fileName":"宽门 _ 一层"}}"""), "type"));
     }
+
+    [Fact]
+    public void SelectAndColourGroupsActOnlyOnTheBoundDocument()
+    {
+        var w = _model.Walls.Select(e => e.Id.Value).ToArray();
+        var select = $$$"""{"action":"select","payload":{"ids":[{{{w[0]}}},"{{{w[1]}}}",{{{w[0]}}},"x"]}}""";
+        Assert.Equal("documentMismatch", Text(Single(select), "type"));
+
+        // No window opens here, so the bound title stays empty and an untitled document is the bound one.
+        _model.Doc.Title = string.Empty;
+        Assert.Equal(2, Single(select).GetProperty("count").GetInt32());
+        Assert.Equal(new[] { w[0], w[1] }, _model.App.ActiveUIDocument!.Selection.GetElementIds().Select(id => id.Value));
+
+        var colored = Single($$$"""
+            {"action":"colorGroups","payload":{"groups":[{"color":"#FF8000","ids":[{{{w[0]}}},"{{{w[1]}}}"]},
+             {"color":"坏","ids":[{{{w[1]}}},{{{w[2]}}}]},{"color":"#000000","ids":[]}]}}
+            """);
+        Assert.Equal(("actionDone", "color", 3), (Text(colored, "type"), Text(colored, "action"), colored.GetProperty("count").GetInt32()));
+        Assert.Equal(new byte[] { 128, 128, 72 }, w.Take(3).Select(id => _model.View.GetElementOverrides(new(id)).ProjectionLineColor!.Green));
+
+        Assert.Equal(3, Single("""{"action":"clearColors"}""").GetProperty("count").GetInt32());
+        Assert.Null(_model.View.GetElementOverrides(new(w[2])).ProjectionLineColor);
+    }
 }
