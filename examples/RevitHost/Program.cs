@@ -61,13 +61,16 @@ RunCommand($"打开“{doc.Title}”后运行命令");
 
 Report("ApplicationClosing", () => { controlled.RaiseApplicationClosing(); return Result.Succeeded; });
 Report("OnShutdown", () => application!.OnShutdown(controlled));
+if (!OperatingSystem.IsWindows())
+    Console.WriteLine("注：WPF 只在 Windows 上运行，本机打不开面板窗口；上面 PresentationFramework / WindowsBase 加载失败即由此而来。");
 return 0;
 
 void RunCommand(string step) => Report(step, () =>
 {
     var message = string.Empty;
     var result = command!.Execute(new ExternalCommandData(uiApp), ref message, new ElementSet());
-    if (!string.IsNullOrEmpty(message)) Console.WriteLine("  消息：" + message.Replace("\n", "\n        "));
+    if (!string.IsNullOrEmpty(message))
+        Console.WriteLine("  消息：" + string.Join("\n        ", message.Split('\n', StringSplitOptions.RemoveEmptyEntries)));
     return result;
 });
 
@@ -80,6 +83,6 @@ static void Report(string step, Func<Result> call)
     }
     catch (Exception ex)
     {
-        Console.WriteLine($"  插件抛出异常：{ex.GetType().Name}: {ex.Message}");
+        Console.WriteLine($"  插件抛出异常：{ex.GetType().Name}: {ex.Message.Trim()}");
     }
 }
