@@ -59,7 +59,7 @@ internal static class ApplyEngine
         // order.
         var parameterRefs = ruleSet.EnumerateParameterRefs().ToList();
         // Shared by all elements of this run: BuildEvaluationRecord reads type parameter values
-        // once per TypeId and reuses them for every other element of that type.
+        // once per current type and reuses them for every other element of that type.
         var typeCache = new Dictionary<long, List<ParameterValue>>();
         // Ordinal comparison suits the key, which embeds a numeric type id and exact names.
         var groups = new Dictionary<string, ResultGroup>(StringComparer.Ordinal);
@@ -209,8 +209,9 @@ internal static class ApplyEngine
 
         // Ordinal keys mean display values that differ only in case are counted separately.
         var counts = new Dictionary<string, int>(StringComparer.Ordinal);
-        // Maps a TypeId to the type parameter's display value. An empty string is stored when the
-        // type or the parameter is missing, so the lookup is not repeated for that type.
+        // Maps an element's current type id to the type parameter's display value. An empty string
+        // is stored when the type or the parameter is missing, so the lookup is not repeated for
+        // that type.
         var typeValueCache = new Dictionary<long, string>();
         foreach (var record in cache.Elements)
         {
@@ -226,15 +227,16 @@ internal static class ApplyEngine
             }
 
             string? value;
-            // For a type-scope reference, elements sharing a TypeId reuse the first value read for
-            // that type.
+            // For a type-scope reference, elements whose current type is the same reuse the first
+            // value read for that type.
             if (reference.Scope == ParameterScope.Type)
             {
-                if (!typeValueCache.TryGetValue(record.TypeId, out var cached))
+                var typeElement = ElementScanner.GetTypeElement(doc, element);
+                var typeId = typeElement?.Id.Value ?? -1L;
+                if (!typeValueCache.TryGetValue(typeId, out var cached))
                 {
-                    var typeElement = ElementScanner.GetTypeElement(doc, element);
                     cached = typeElement is not null ? ElementScanner.ReadParameter(typeElement, reference)?.DisplayValue ?? string.Empty : string.Empty;
-                    typeValueCache[record.TypeId] = cached;
+                    typeValueCache[typeId] = cached;
                 }
 
                 value = cached;
@@ -303,11 +305,12 @@ internal static class ApplyEngine
             string value;
             if (reference.Scope == ParameterScope.Type)
             {
-                if (!typeValueCache.TryGetValue(record.TypeId, out var cached))
+                var typeElement = ElementScanner.GetTypeElement(doc, element);
+                var typeId = typeElement?.Id.Value ?? -1L;
+                if (!typeValueCache.TryGetValue(typeId, out var cached))
                 {
-                    var typeElement = ElementScanner.GetTypeElement(doc, element);
                     cached = typeElement is not null ? ElementScanner.ReadParameter(typeElement, reference)?.DisplayValue ?? string.Empty : string.Empty;
-                    typeValueCache[record.TypeId] = cached;
+                    typeValueCache[typeId] = cached;
                 }
 
                 value = cached;

@@ -126,7 +126,7 @@ internal static class ElementScanner
     /// <summary>
     /// Rebuilds the evaluation view of a cached record for the references a rule set
     /// touches: instance parameters are read from the element, type parameters from its
-    /// type. Type values are read at most once per TypeId across the whole run.
+    /// type. Type values are read at most once per current type across the whole run.
     /// </summary>
     public static ElementRecord BuildEvaluationRecord(
         Document doc,
@@ -171,10 +171,11 @@ internal static class ElementScanner
             var typeElement = GetTypeElement(doc, element);
             if (typeElement is not null)
             {
-                // The cache is keyed by the TypeId captured at scan time. The first element of
-                // each type reads all type references and later elements reuse that list; for
-                // example, 300 doors of 2 types cause only two reads.
-                if (!typeCache.TryGetValue(meta.TypeId, out var typeValues))
+                // The cache is keyed by the element's current type id, so an element retyped since
+                // the scan reads its new type. The first element of each type reads all type
+                // references and later elements reuse that list; for example, 300 doors of 2
+                // types cause only two reads.
+                if (!typeCache.TryGetValue(typeElement.Id.Value, out var typeValues))
                 {
                     typeValues = new List<ParameterValue>();
                     foreach (var reference in typeReferences)
@@ -186,7 +187,7 @@ internal static class ElementScanner
                         }
                     }
 
-                    typeCache[meta.TypeId] = typeValues;
+                    typeCache[typeElement.Id.Value] = typeValues;
                 }
 
                 // Copies the shared type values into this record's list, so the cached list itself

@@ -38,6 +38,11 @@ public class ApplyTests
         Assert.Equal(new[] { _model.Walls[1].Id.Value, _model.Walls[3].Id.Value }, result.Groups[0].Ids);
         Assert.Equal(new[] { _model.Doors[0].Id.Value, _model.Doors[2].Id.Value }, result.Groups[2].Ids);
         Assert.Empty(ApplyEngine.Run(_model.Doc, _cache, Array.Empty<string>(), _rules).Groups);
+
+        // A door retyped since the scan lends its new width to no door still of the old type.
+        _model.Doors[0].TypeId = _model.Door1200.Id;
+        var narrow = new RuleSet { Groups = { new RuleGroup { Rules = { _rules.Groups[0].Rules![1] } } } };
+        Assert.Equal(new[] { _model.Doors[2].Id.Value }, ApplyEngine.Run(_model.Doc, _cache, new[] { "门" }, narrow).Groups.SelectMany(g => g.Ids));
     }
 
     [Fact]
@@ -64,6 +69,10 @@ public class ApplyTests
         var notes = ApplyEngine.GetParameterValues(_model.Doc, _cache, new[] { "墙" }, TestModel.Param("注释", ParameterScope.Instance));
         Assert.Equal(1, notes.Distinct);
         Assert.Equal("外墙", notes.Values.Single().Value);
+
+        _model.Doors[0].TypeId = _model.Door1200.Id;
+        var doors = ApplyEngine.GetParameterValues(_model.Doc, _cache, new[] { "门" }, TestModel.Param("宽度", ParameterScope.Type));
+        Assert.Equal(new[] { "1200 mm:3", "900 mm:1" }, doors.Values.Select(v => $"{v.Value}:{v.Count}"));
     }
 
     [Fact]
@@ -74,5 +83,9 @@ public class ApplyTests
         Assert.Equal(2, result.Distinct);
         Assert.Equal(new[] { ":4", "外墙:2" }, result.Groups.Select(g => $"{g.Value}:{g.Count}"));
         Assert.Equal(new[] { _model.Walls[0].Id.Value, _model.Walls[1].Id.Value }, result.Groups[1].Ids);
+
+        _model.Doors[0].TypeId = _model.Door1200.Id;
+        var doors = ApplyEngine.GetColorGroups(_model.Doc, _cache, new[] { "门" }, TestModel.Param("宽度", ParameterScope.Type));
+        Assert.Equal(new[] { "1200 mm:3", "900 mm:1" }, doors.Groups.Select(g => $"{g.Value}:{g.Count}"));
     }
 }
