@@ -317,10 +317,10 @@ internal static class ProfileStore
         {
             result = result.Replace(c, '_');
         }
-        // Collapses ".." and strips leading and trailing dots and spaces; the result can be empty,
-        // and callers then substitute a default name.
+        // Collapses ".." and strips leading and trailing dots and spaces, again after a cut to 80
+        // characters; the result can be empty, and callers then substitute a default name.
         result = result.Replace("..", "_").Trim('.', ' ');
-        if (result.Length > 80) result = result.Substring(0, 80);
+        if (result.Length > 80) result = result.Substring(0, 80).TrimEnd('.', ' ');
         return result;
     }
 }

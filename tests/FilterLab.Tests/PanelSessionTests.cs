@@ -97,6 +97,10 @@ public class PanelSessionTests
         Assert.DoesNotContain(deleted.GetProperty("profiles").EnumerateArray(), p => Text(p, "fileName") == "宽门 _ 一层");
         Assert.Equal("error", Text(Single("""{"action":"loadProfile","payload":{"fileName":"宽门 _ 一层"}}"""), "type"));
         Assert.Equal("error", Text(Single("""{"action":"deleteProfile","payload":{"fileName":"宽门 _ 一层"}}"""), "type"));
+        // A long name cut at 80 characters just before a space still loads by the file name it was saved under.
+        var longName = new string('门', 79) + " 防火检查";
+        var fileName = Text(Single(JsonSerializer.Serialize(new { action = "saveProfile", payload = new { name = longName, profile = new { } } })), "fileName");
+        Assert.Equal("profileLoaded", Text(Single(JsonSerializer.Serialize(new { action = "loadProfile", payload = new { fileName } })), "type"));
     }
 
     [Fact]
