@@ -576,8 +576,8 @@ internal static class PanelSession
 
         // A missing or malformed colour falls back to ParseColor's default.
         var color = ParseColor(ParseString(request.Payload, "color"));
-        var count = ColorSession.Apply(app, ids, color, out var message);
-        request.Reply(Messages.ColorDone(count, message));
+        var count = ColorSession.Apply(app, ids, color, out var viewName);
+        request.Reply(Messages.ColorDone(count, viewName));
     }
 
     private static void HandleClearColors(UIApplication app, PanelRequest request)
@@ -651,8 +651,8 @@ internal static class PanelSession
             return;
         }
 
-        var count = ColorSession.ApplyGroups(app, groups, out var message);
-        request.Reply(Messages.ColorDone(count, message));
+        var count = ColorSession.ApplyGroups(app, groups, out var viewName);
+        request.Reply(Messages.ColorDone(count, viewName));
     }
 
     private static void HandleGetSettings(UIApplication app, PanelRequest request)

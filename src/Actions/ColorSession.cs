@@ -128,13 +128,13 @@ internal static class ColorSession
             using (var t = new Transaction(doc, "FilterLab 清除着色"))
             {
                 t.Start();
-                foreach (var id in Original)
+                foreach (var saved in Original)
                 {
                     try
                     {
-                        var eid = new ElementId(id.Key);
+                        var eid = new ElementId(saved.Key);
                         if (doc.GetElement(eid) == null) continue;
-                        view.SetElementOverrides(eid, id.Value);
+                        view.SetElementOverrides(eid, saved.Value);
                         count++;
                     }
                     catch { }

@@ -39,7 +39,7 @@ internal static class CsvExporter
         if (ok != true) return (false, string.Empty, 0);
 
         var refs = ruleSet.EnumerateParameterRefs().ToList();
-        var extraCache = new System.Collections.Generic.Dictionary<long, System.Collections.Generic.List<ParameterValue>>();
+        var typeCache = new System.Collections.Generic.Dictionary<long, System.Collections.Generic.List<ParameterValue>>();
         // ToDictionary needs distinct ids. Requested ids that are not in the scan cache are
         // skipped below.
         var recordById = cache.Elements.ToDictionary(e => e.Id);
@@ -59,10 +59,10 @@ internal static class CsvExporter
             var element = doc.GetElement(new ElementId(id));
             if (element == null) continue;
             // Each row is rebuilt from the current element, not from the cached record, so an
-            // element that was deleted or no longer matches is dropped. The one extraCache
+            // element that was deleted or no longer matches is dropped. The one typeCache
             // dictionary is shared by every call.
-            var full = ElementScanner.BuildEvaluationRecord(doc, element, cached, refs, extraCache);
-            var evaluation = RuleEvaluator.Evaluate(full, ruleSet);
+            var evaluationRecord = ElementScanner.BuildEvaluationRecord(doc, element, cached, refs, typeCache);
+            var evaluation = RuleEvaluator.Evaluate(evaluationRecord, ruleSet);
             if (!evaluation.Matched) continue;
             // When no match is listed, the cell is empty if any group has rules, and gets a fixed
             // label only when no group has any rule.
@@ -77,7 +77,7 @@ internal static class CsvExporter
             sb.Append(Escape(matchText));
             foreach (var rp in refs)
             {
-                var value = full.FindParameter(rp)?.DisplayValue ?? string.Empty;
+                var value = evaluationRecord.FindParameter(rp)?.DisplayValue ?? string.Empty;
                 sb.Append(',').Append(Escape(value));
             }
             sb.AppendLine();
