@@ -68,7 +68,7 @@ public class Command : IExternalCommand
             PanelSession.ShowOrActivate(commandData.Application);
             return Result.Succeeded;
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             // The inner-exception chain goes to the log, and the user's message names the log file
             // so the full details can be found.

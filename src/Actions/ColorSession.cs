@@ -21,7 +21,7 @@ internal sealed class ColorGroupRequest
     /// lists it.
     /// </summary>
     public List<long> Ids { get; } = [];
-    public Autodesk.Revit.DB.Color Color { get; set; } = new(229, 72, 77);
+    public Color Color { get; set; } = new(229, 72, 77);
 }
 
 /// <summary>
@@ -52,7 +52,7 @@ internal static class ColorSession
     public static bool SuppressChangeNotification { get; private set; }
 
     /// <summary>把满足条件的构件染成指定颜色，返回着色数量。</summary>
-    public static int Apply(UIApplication app, IReadOnlyCollection<long> ids, Autodesk.Revit.DB.Color color, out string viewName)
+    public static int Apply(UIApplication app, IReadOnlyCollection<long> ids, Color color, out string viewName)
     {
         var request = new List<ColorGroupRequest> { new() { Color = color } };
         request[0].Ids.AddRange(ids);
@@ -170,7 +170,7 @@ internal static class ColorSession
         return (doc, view, GetSolidFillPattern(doc));
     }
 
-    private static OverrideGraphicSettings BuildOverride(Autodesk.Revit.DB.Color color, ElementId solidFill)
+    private static OverrideGraphicSettings BuildOverride(Color color, ElementId solidFill)
     {
         var ogs = new OverrideGraphicSettings();
         ogs.SetProjectionLineColor(color);

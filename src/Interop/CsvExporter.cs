@@ -23,7 +23,7 @@ namespace FilterLab.Interop;
 internal static class CsvExporter
 {
     public static (bool Saved, string Path, int Rows) Export(Document doc, ScanCache cache,
-        System.Collections.Generic.IReadOnlyCollection<long> ids, RuleSet ruleSet, System.Windows.Window? owner)
+        IReadOnlyCollection<long> ids, RuleSet ruleSet, System.Windows.Window? owner)
     {
         var dialog = new SaveFileDialog
         {
@@ -39,7 +39,7 @@ internal static class CsvExporter
         if (ok != true) return (false, string.Empty, 0);
 
         var refs = ruleSet.EnumerateParameterRefs().ToList();
-        var typeCache = new System.Collections.Generic.Dictionary<long, System.Collections.Generic.List<ParameterValue>>();
+        var typeCache = new Dictionary<long, List<ParameterValue>>();
         // ToDictionary needs distinct ids. Requested ids that are not in the scan cache are
         // skipped below.
         var recordById = cache.Elements.ToDictionary(e => e.Id);

@@ -77,7 +77,7 @@ internal static class Messages
         // Sorted by count descending, with ties broken by name ignoring case: {Walls:5, doors:5,
         // Floors:9} gives Floors, doors, Walls.
         var categories = cache.CategoryCounts
-            .OrderByDescending(kv => kv.Value).ThenBy(kv => kv.Key, System.StringComparer.OrdinalIgnoreCase)
+            .OrderByDescending(kv => kv.Value).ThenBy(kv => kv.Key, StringComparer.OrdinalIgnoreCase)
             .Select(kv => new { name = kv.Key, count = kv.Value }).ToList();
         var parameters = cache.Parameters.Select(p => new
         {

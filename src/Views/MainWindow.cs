@@ -84,7 +84,7 @@ public partial class MainWindow : Window
         catch (Exception ex)
         {
             Diag.WriteException("WebView2 初始化失败", ex);
-            System.Windows.MessageBox.Show(
+            MessageBox.Show(
                 "WebView2 初始化失败：\n\n" + ex.Message + "\n\n完整信息已写入：\n" + Diag.LogPath,
                 "FilterLab", MessageBoxButton.OK, MessageBoxImage.Error);
         }
