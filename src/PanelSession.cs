@@ -243,9 +243,9 @@ internal static class PanelSession
         try
         {
             // Raise returns Accepted, Pending, Denied or TimedOut.
-            var request = EnsureExternalEvent().Raise();
+            var result = EnsureExternalEvent().Raise();
             // Revit 拒绝或超时时撤回刚排入的请求，回复忙碌提示避免面板悬空。
-            if (request is ExternalEventRequest.Denied or ExternalEventRequest.TimedOut && Queue.Count > 0)
+            if (result is ExternalEventRequest.Denied or ExternalEventRequest.TimedOut && Queue.Count > 0)
             {
                 var pending = Queue[^1];
                 Queue.RemoveAt(Queue.Count - 1);

@@ -387,9 +387,9 @@ internal static class ElementScanner
                 return instance.Symbol?.Family?.Name ?? string.Empty;
             }
 
-            if (typeElement is ElementType symbol)
+            if (typeElement is ElementType elementType)
             {
-                return symbol.FamilyName ?? string.Empty;
+                return elementType.FamilyName ?? string.Empty;
             }
         }
         catch
